@@ -1,0 +1,115 @@
+using System.Collections.Generic;
+using System.Data.Entity.Design.PluralizationServices;
+using System.Data.SqlClient;
+using System.Globalization;
+using Effinator.Domain;
+
+namespace Effinator.Queries
+{
+    public class DatabaseTable
+    {
+        private readonly PluralizationService _pluralizationService = PluralizationService.CreateService(CultureInfo.CurrentCulture);
+
+        public DatabaseTable(string databaseConnectionString)
+        {
+            DatabaseConnectionString = databaseConnectionString;
+        }
+
+        public string DatabaseConnectionString { get; set; }
+
+        public IList<Table> GetAll()
+        {
+            var conn = new SqlConnection(DatabaseConnectionString);
+            var tables = new List<Table>();
+            conn.Open();
+            var select = new SqlCommand("SELECT TABLE_NAME from INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE = 'BASE TABLE' and TABLE_NAME <> 'sysdiagrams' ORDER BY TABLE_NAME", conn);
+
+            var reader = select.ExecuteReader();
+            while (reader.Read())
+            {
+                var table = new Table();
+                var databaseColumn = new DatabaseColumns();
+
+                var tableName = reader[0].ToString();
+
+                if (_pluralizationService.IsPlural(reader[0].ToString()))
+                {
+                    _pluralizationService.Singularize(reader[0].ToString());
+                }
+                databaseColumn.DatabaseConnectionString = DatabaseConnectionString;
+                table.Name = tableName;
+                table.Columns = databaseColumn.GetBy(table);
+                tables.Add(table);
+            }
+
+            return tables;
+        }
+
+        public IList<Table> GetByTableNames(string[] tableNames)
+        {
+            var conn = new SqlConnection(DatabaseConnectionString);
+            var tables = new List<Table>();
+
+            var namesBuilder = new System.Text.StringBuilder();
+            var parameters = new List<SqlParameter>();
+            foreach (var tableName in tableNames)
+            {
+                var parameterName = "@TableName" + parameters.Count;
+                namesBuilder.Append(parameterName);
+                namesBuilder.Append(",");
+                parameters.Add(new SqlParameter(parameterName, tableName.Trim()));
+            }
+
+            namesBuilder.Remove(namesBuilder.ToString().Length - 1, 1);
+            conn.Open();
+            var select = new SqlCommand("SELECT TABLE_NAME from INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE = 'BASE TABLE' and TABLE_NAME <> 'sysdiagrams' AND TABLE_NAME IN (" +
+                namesBuilder + ") ORDER BY TABLE_NAME", conn);
+            select.Parameters.AddRange(parameters.ToArray());
+
+            var reader = select.ExecuteReader();
+            while (reader.Read())
+            {
+                var table = new Table();
+                var databaseColumn = new DatabaseColumns();
+
+                var tableName = reader[0].ToString();
+
+                if (_pluralizationService.IsPlural(reader[0].ToString()))
+                {
+                    _pluralizationService.Singularize(reader[0].ToString());
+                }
+                databaseColumn.DatabaseConnectionString = DatabaseConnectionString;
+                table.Name = tableName;
+                table.Columns = databaseColumn.GetBy(table);
+                tables.Add(table);
+            }
+
+            return tables;
+        }
+
+        public Table Get(string tableName)
+        {
+            var conn = new SqlConnection(DatabaseConnectionString);
+            var table = new Table();
+            conn.Open();
+            var select = new SqlCommand("SELECT TABLE_NAME from INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE = 'BASE TABLE' and TABLE_NAME <> 'sysdiagrams' AND TABLE_NAME = @TableName", conn);
+            select.Parameters.AddWithValue("@TableName", tableName ?? string.Empty);
+
+            var reader = select.ExecuteReader();
+            while (reader.Read())
+            {
+                var databaseColumn = new DatabaseColumns();
+
+                if (_pluralizationService.IsPlural(reader[0].ToString()))
+                {
+                    _pluralizationService.Singularize(reader[0].ToString());
+                }
+                databaseColumn.DatabaseConnectionString = DatabaseConnectionString;
+                table.Name = tableName;
+                table.Columns = databaseColumn.GetBy(table);
+            }
+
+            return table;
+        }
+    }
+}
