@@ -69,7 +69,7 @@ namespace Effinator
         void backgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // Cancel and success both close the application. An error leaves the window open with
-            // the message shown.
+            // the message shown and Generate enabled again for another try.
             if (e.Cancelled)
             {
                 // The user canceled the operation.
@@ -82,6 +82,7 @@ namespace Effinator
             {
                 // There was an error during the operation.
                 lblStatus.Text = "Error: " + e.Error.Message;
+                ValidateEntries();
             }
             else
             {
@@ -111,6 +112,11 @@ namespace Effinator
                 var parameters = new[] { folderDialog.SelectedPath, txtTables.Text.Trim(), txtProjectNamespace.Text.Trim(), txtDatabaseConnectionString.Text.Trim(), rdoSelect.IsChecked.ToString(), chkGenerateSiteMap.IsChecked.ToString() };
 
                 backgroundWorker.RunWorkerAsync(parameters);
+            }
+            else
+            {
+                // No run was started, so the button gets its state from the entries again.
+                ValidateEntries();
             }
         }
 

@@ -82,9 +82,9 @@ namespace Effinator.Helper
         /// <returns></returns>
         public static string ToSingular(this string s)
         {
-            // Uses the current culture; the pluralisation service supports only English and throws
-            // for other cultures.
-            var plurer = PluralizationService.CreateService(CultureInfo.CurrentCulture);
+            // Table names are English words, and the pluralisation service supports only English,
+            // so English is asked for whatever the machine's culture.
+            var plurer = PluralizationService.CreateService(CultureInfo.GetCultureInfo("en"));
             if (plurer.IsPlural(s))
             {
                 return plurer.Singularize(s);
@@ -100,7 +100,7 @@ namespace Effinator.Helper
         /// <returns></returns>
         public static string ToPlural(this string s)
         {
-            var plurer = PluralizationService.CreateService(CultureInfo.CurrentCulture);
+            var plurer = PluralizationService.CreateService(CultureInfo.GetCultureInfo("en"));
             if (plurer.IsSingular(s))
             {
                 return plurer.Pluralize(s);
@@ -129,9 +129,7 @@ namespace Effinator.Helper
         /// <returns></returns>
         public static bool IsName(this string s)
         {
-            // Throws for strings shorter than four characters, unlike IsDescription, which uses
-            // EndsWith.
-            if (s.Substring(s.Length - 4, 4) == "Name")
+            if (s.EndsWith("Name", StringComparison.Ordinal))
             {
                 return true;
             }

@@ -30,5 +30,17 @@ namespace Effinator.Helper
             
             return "Name";
         }
+
+        /// <summary>
+        /// Whether the column's view model property gets "?". && binds tighter than ||, so primary
+        /// keys are always nullable, which lets a new item be posted without an id. Other nullable
+        /// columns become nullable too, except string and byte[], because "?" is not valid on
+        /// reference types.
+        /// </summary>
+        public static bool HasNullableProperty(Column column)
+        {
+            return column.IsNullable && column.DataType != "byte[]" && column.DataType != "string"
+                   || column.ConstraintType == "PRIMARY KEY";
+        }
     }
 }

@@ -8,7 +8,7 @@ namespace Effinator.Queries
 {
     public class DatabaseTable
     {
-        private readonly PluralizationService _pluralizationService = PluralizationService.CreateService(CultureInfo.CurrentCulture);
+        private readonly PluralizationService _pluralizationService = PluralizationService.CreateService(CultureInfo.GetCultureInfo("en"));
 
         public DatabaseTable(string databaseConnectionString)
         {

@@ -22,7 +22,7 @@ namespace Effinator.Queries
             if (sqlDataType == "ntext") result = "string";
             if (sqlDataType == "numeric") result = "decimal";
             if (sqlDataType == "nvarchar") result = "string";
-            if (sqlDataType == "real") result = "single";
+            if (sqlDataType == "real") result = "float";
             if (sqlDataType == "rowversion") result = "byte[]";
             if (sqlDataType == "smalldatetime") result = "DateTime";
             if (sqlDataType == "smallint") result = "int";
@@ -35,7 +35,7 @@ namespace Effinator.Queries
             if (sqlDataType == "uniqueidentifier") result = "Guid";
             if (sqlDataType == "varbinary") result = "byte[]";
             if (sqlDataType == "varchar") result = "string";
-            if (sqlDataType == "xml") result = "Xml";
+            if (sqlDataType == "xml") result = "string";
 
             return result;
         }

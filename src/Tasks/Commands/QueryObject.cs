@@ -214,11 +214,12 @@ namespace Effinator.Tasks.Commands
                     if (!foreignKeys.Contains(foreignKey.ReferringTable.Name))
                     {
                         // The generated code expects every referenced entity to have a
-                        // "<Singular>Id" key and a Name property to fill the drop-down items.
+                        // "<Singular>Id" key; the drop-down items show its descriptor column.
                         fileContent.AppendLine("\t\t\t\t" + foreignKey.ReferringTable.Name
                                                + " = (from x in _" + foreignKey.ReferringTable.Name.ToVariableCase()
                                                + "Repository.GetAll() select new SelectListItem {Value = x."
-                                               + foreignKey.ReferringTable.Name.ToSingular() + "Id.ToString(), Text = x.Name}).ToList(),");
+                                               + foreignKey.ReferringTable.Name.ToSingular() + "Id.ToString(), Text = x."
+                                               + TableMethods.GetTablePrimaryKeyDescriptor(foreignKey.ReferringTable) + "}).ToList(),");
                     }
 
                     foreignKeys.Add(foreignKey.ReferringTable.Name);

@@ -102,19 +102,15 @@ namespace Effinator.Tasks.Commands
                 {
                     fileContent.AppendLine("\t\t[DataType(DataType.Date)]");
                 }
-                // && binds tighter than ||, so primary keys are always nullable, which lets a new
-                // item be posted without an id. Other nullable columns become nullable too, except
-                // string and byte[], because "?" is not valid on reference types.
-                if (column.IsNullable && column.DataType != "byte[]" && column.DataType != "string" 
-                    || column.ConstraintType == "PRIMARY KEY")
+                if (TableMethods.HasNullableProperty(column))
                 {
                     fileContent.AppendLine("\t\tpublic " + column.DataType + "? " + column.Name + " { get; set; }");
                 }
                 else
                 {
-                    // Everything else is marked Required, including nullable string and byte[]
-                    // columns.
-                    fileContent.AppendLine("\t\t[Required]");
+                    // Only columns that are not nullable are marked Required; nullable string and
+                    // byte[] columns stay optional.
+                    if (!column.IsNullable) fileContent.AppendLine("\t\t[Required]");
                     fileContent.AppendLine("\t\tpublic " + column.DataType + " " + column.Name + " { get; set; }");
                 }
 

@@ -286,8 +286,7 @@ namespace Effinator.Tasks.Commands
             output.AppendLine("@model  " + ProjectNamespace + ".Web.Controllers.ViewModels." + DatabaseTable.Name + "." +
                               DatabaseTable.Name + "ViewModel");
             output.AppendLine("@{");
-            // The title is "Details" even though the heading says "Delete".
-            output.AppendLine("	ViewBag.Title = \"Details\";");
+            output.AppendLine("	ViewBag.Title = \"Delete\";");
             output.AppendLine("	Layout = \"~/Views/Shared/_Layout.cshtml\";");
             output.AppendLine("}");
             output.AppendLine("<h2>Delete</h2>");
