@@ -108,7 +108,7 @@ namespace SqlServer
             do
             {
                 names.Add(Next());
-                if (Accept("ASC") || Accept("DESC")) { }
+                if (!Accept("ASC")) Accept("DESC");
             } while (Accept(","));
             Expect(")");
             return names;
@@ -211,7 +211,7 @@ namespace SqlServer
                 if (Accept("FOREIGN")) Expect("KEY");
                 constraint.Type = "FOREIGN KEY";
             }
-            if (Accept("CLUSTERED") || Accept("NONCLUSTERED")) { }
+            if (!Accept("CLUSTERED")) Accept("NONCLUSTERED");
             constraint.Columns = column == null || Peek == "(" ? NameList() : new List<string> { column };
             if (constraint.Type == "FOREIGN KEY")
             {
