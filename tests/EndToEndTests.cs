@@ -5,6 +5,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using Effinator.Tasks;
 using SqlServer;
 using Xunit;
@@ -34,6 +35,16 @@ CREATE TABLE Products (
     Discontinued bit NOT NULL,
     Added datetime NULL,
     FOREIGN KEY (SupplierId) REFERENCES Suppliers ON DELETE SET NULL);
+CREATE TABLE Employees (
+    EmployeeId int NOT NULL PRIMARY KEY,
+    Name nvarchar(100) NOT NULL,
+    ManagerId int NULL REFERENCES Employees (EmployeeId),
+    MentorId int NULL REFERENCES Employees);
+CREATE TABLE ProductSuppliers (
+    ProductId int NOT NULL REFERENCES Products,
+    SupplierId int NOT NULL REFERENCES Suppliers,
+    PRIMARY KEY (ProductId, SupplierId));
+CREATE TABLE AuditLogs (Message nvarchar(200) NOT NULL, Logged datetime2 NOT NULL);
 CREATE TABLE sysdiagrams (diagram_id int PRIMARY KEY, name nvarchar(128));";
 
     private readonly string _folder = Tables.NewFolder();
@@ -82,8 +93,21 @@ CREATE TABLE sysdiagrams (diagram_id int PRIMARY KEY, name nvarchar(128));";
     {
         Generate(ConnectionString(), null, false, true);
 
-        foreach (var table in new[] { "Categories", "Products", "Suppliers" })
+        foreach (var table in new[] { "AuditLogs", "Categories", "Employees", "Products", "ProductSuppliers", "Suppliers" })
             Assert.True(File.Exists(Output("Web", "Controllers", table, table + "Controller.cs")));
+        var query = File.ReadAllText(Output("Web", "Controllers", "Queries", "Employees", "EmployeesQuery.cs"));
+        Assert.Single(Regex.Matches(query, @"IGenericRepository<Employee> _employeesRepository;"));
+        Assert.Single(Regex.Matches(query, @"IGenericRepository<Employee> employeesRepository"));
+        foreach (var list in new[] { "Managers", "Mentors" })
+            Assert.Contains(list + " = (from x in _employeesRepository.GetAll() select new SelectListItem {Value = x.EmployeeId.ToString(), Text = x.Name}).ToList(),", query);
+        var handler = File.ReadAllText(Output("Tasks", "CommandHandlers", "Employees", "SaveOrUpdateEmployeeCommandHandler.cs"));
+        Assert.Single(Regex.Matches(handler, @"IGenericRepository<Employee> _employeeRepository;"));
+        Assert.Single(Regex.Matches(handler, @"IGenericRepository<Employee> employeeRepository"));
+        Assert.Contains("var productSupplier = command.ProductId.HasValue", File.ReadAllText(Output("Tasks", "CommandHandlers", "ProductSuppliers", "SaveOrUpdateProductSupplierCommandHandler.cs")));
+        handler = File.ReadAllText(Output("Tasks", "CommandHandlers", "AuditLogs", "SaveOrUpdateAuditLogCommandHandler.cs"));
+        Assert.Contains("var auditLog = new AuditLog();", handler);
+        Assert.Contains("auditLog.Logged = command.Logged;", handler);
+        Assert.DoesNotContain("command.Logged = ", handler);
         Assert.False(Directory.Exists(Output("Web", "Views", "sysdiagrams")));
         var siteMap = File.ReadAllText(Output("Web", "Web.sitemap"));
         Assert.Contains("<siteMapNode title=\"Category\" controller=\"Categories\" action=\"Index\" />", siteMap);
@@ -121,7 +145,8 @@ CREATE TABLE sysdiagrams (diagram_id int PRIMARY KEY, name nvarchar(128));";
     private static string ConnectionString()
     {
         var server = new TdsServer(Schema.Parse(Script), 0);
-        return "Data Source=127.0.0.1," + server.Port + ";Initial Catalog=Shop;User ID=sa;Password=x";
+        // A small pool, so that a run which keeps its connections open runs out of them.
+        return "Data Source=127.0.0.1," + server.Port + ";Initial Catalog=Shop;User ID=sa;Password=x;Max Pool Size=5;Connect Timeout=5";
     }
 
     private string Output(params string[] path)

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Effinator.Domain;
 using Effinator.Tasks.Commands;
 using Xunit;
 
@@ -114,6 +116,22 @@ public class GeneratorTests : IDisposable
         Assert.Matches(@"public int\? SupplierId ", viewModel);
         Assert.DoesNotMatch(@"\[Required\]\s*public string Notes ", viewModel);
         Assert.DoesNotMatch(@"\[Required\]\s*public int\? SupplierId ", viewModel);
+    }
+
+    [Fact]
+    public void ViewModelMarksOnlyValueTypesNullable()
+    {
+        var countries = new Table
+        {
+            Name = "Countries",
+            Columns = new List<Column> { Tables.Column("Code", "nchar", constraint: "PRIMARY KEY", length: 2), Tables.Column("Flag", "varbinary", true), Tables.Column("Extra", "sql_variant", true) }
+        };
+        new ViewModelObject(countries, "Shop", _folder).Generate();
+
+        var viewModel = Tables.Read(_folder, "Shop.Web", "Controllers", "ViewModels", "Countries", "CountriesViewModel.cs");
+        Assert.Matches(@"\[Required\]\s*public string Code ", viewModel);
+        Assert.Contains("public byte[] Flag ", viewModel);
+        Assert.Contains("public object Extra ", viewModel);
     }
 
     [Fact]

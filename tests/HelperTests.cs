@@ -48,8 +48,8 @@ public class HelperTests
     [Fact]
     public void TypeConvertMapsSqlTypesToCSharpTypes()
     {
-        var sqlTypes = new[] { "int", "bit", "nvarchar", "datetime", "decimal", "float", "real", "uniqueidentifier", "varbinary", "xml", "geography" };
-        var expected = new[] { "int", "bool", "string", "DateTime", "decimal", "double", "float", "Guid", "byte[]", "string", "string" };
+        var sqlTypes = new[] { "int", "bigint", "smallint", "bit", "nvarchar", "datetime", "datetime2", "decimal", "float", "real", "uniqueidentifier", "varbinary", "xml", "geography" };
+        var expected = new[] { "int", "long", "short", "bool", "string", "DateTime", "DateTime", "decimal", "double", "float", "Guid", "byte[]", "string", "string" };
 
         Assert.Equal(expected, sqlTypes.Select(TypeConvert.ToDotNet));
     }

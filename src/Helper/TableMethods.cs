@@ -32,15 +32,14 @@ namespace Effinator.Helper
         }
 
         /// <summary>
-        /// Whether the column's view model property gets "?". && binds tighter than ||, so primary
-        /// keys are always nullable, which lets a new item be posted without an id. Other nullable
-        /// columns become nullable too, except string and byte[], because "?" is not valid on
-        /// reference types.
+        /// Whether the column's view model property gets "?". Primary keys are nullable, which lets
+        /// a new item be posted without an id, and so are other nullable columns, except string,
+        /// byte[] and object, because "?" is not valid on reference types.
         /// </summary>
         public static bool HasNullableProperty(Column column)
         {
-            return column.IsNullable && column.DataType != "byte[]" && column.DataType != "string"
-                   || column.ConstraintType == "PRIMARY KEY";
+            return (column.IsNullable || column.ConstraintType == "PRIMARY KEY")
+                   && column.DataType != "byte[]" && column.DataType != "string" && column.DataType != "object";
         }
     }
 }

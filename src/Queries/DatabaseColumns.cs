@@ -8,13 +8,19 @@ namespace Effinator.Queries
     {
         public string DatabaseConnectionString { get; set; }
 
+        /// <summary>
+        /// Reads the tables that the foreign keys refer to, sharing those it has already read.
+        /// </summary>
+        public DatabaseTable DatabaseTable { get; set; }
+
         public IList<Column> GetBy(Table table)
         {
-            var conn = new SqlConnection(DatabaseConnectionString);
-            var columns = new List<Column>();
-            conn.Open();
-            var select = new SqlCommand(
-                               @"SELECT 
+            using (var conn = new SqlConnection(DatabaseConnectionString))
+            {
+                var columns = new List<Column>();
+                conn.Open();
+                var select = new SqlCommand(
+                                   @"SELECT 
                                  COL.COLUMN_NAME, 
                                  COL.IS_NULLABLE, 
                                  COL.DATA_TYPE, 
@@ -47,36 +53,37 @@ namespace Effinator.Queries
                                  COL.CHARACTER_MAXIMUM_LENGTH
                                  ORDER BY 
                                  COL.ORDINAL_POSITION", conn);
-            select.Parameters.AddWithValue("@TableName", table.Name ?? string.Empty);
+                select.Parameters.AddWithValue("@TableName", table.Name ?? string.Empty);
 
-            var reader = select.ExecuteReader();
-            while (reader.Read())
-            {
-                var column = new Column();
-                column.Name = reader[0].ToString();
-
-                if (reader[1].ToString() == "YES")
+                using (var reader = select.ExecuteReader())
                 {
-                    column.IsNullable = true;
+                    while (reader.Read())
+                    {
+                        var column = new Column();
+                        column.Name = reader[0].ToString();
+
+                        if (reader[1].ToString() == "YES")
+                        {
+                            column.IsNullable = true;
+                        }
+                        else
+                        {
+                            column.IsNullable = false;
+                        }
+
+                        column.SqlDataType = reader[2].ToString();
+                        column.DataType = TypeConvert.ToDotNet(reader[2].ToString());
+                        column.ConstraintType = reader[3].ToString();
+
+                        column.ReferringTable = DatabaseTable.Get(reader[4].ToString());
+
+                        column.Length = reader[5].ToString() == "" ? (int?)null : int.Parse(reader[5].ToString());
+                        columns.Add(column);
+                    }
                 }
-                else
-                {
-                    column.IsNullable = false;
-                }
 
-                column.SqlDataType = reader[2].ToString();
-                column.DataType = TypeConvert.ToDotNet(reader[2].ToString());
-                column.ConstraintType = reader[3].ToString();
-
-                var dbTable = new DatabaseTable(DatabaseConnectionString);
-
-                column.ReferringTable = dbTable.Get(reader[4].ToString());
-
-                column.Length = reader[5].ToString() == "" ? (int?)null : int.Parse(reader[5].ToString());
-                columns.Add(column);
+                return columns;
             }
-
-            return columns;
         }
     }
 }

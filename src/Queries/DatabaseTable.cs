@@ -10,6 +10,10 @@ namespace Effinator.Queries
     {
         private readonly PluralizationService _pluralizationService = PluralizationService.CreateService(CultureInfo.GetCultureInfo("en"));
 
+        // Tables read or being read by Get, so that a foreign key to the table itself, or back
+        // along a cycle of tables, reads each table once instead of without end.
+        private readonly Dictionary<string, Table> _tables = new Dictionary<string, Table>();
+
         public DatabaseTable(string databaseConnectionString)
         {
             DatabaseConnectionString = databaseConnectionString;
@@ -19,94 +23,112 @@ namespace Effinator.Queries
 
         public IList<Table> GetAll()
         {
-            var conn = new SqlConnection(DatabaseConnectionString);
-            var tables = new List<Table>();
-            conn.Open();
-            var select = new SqlCommand("SELECT TABLE_NAME from INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE = 'BASE TABLE' and TABLE_NAME <> 'sysdiagrams' ORDER BY TABLE_NAME", conn);
-
-            var reader = select.ExecuteReader();
-            while (reader.Read())
+            using (var conn = new SqlConnection(DatabaseConnectionString))
             {
-                var table = new Table();
-                var databaseColumn = new DatabaseColumns();
+                var tables = new List<Table>();
+                conn.Open();
+                var select = new SqlCommand("SELECT TABLE_NAME from INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE = 'BASE TABLE' and TABLE_NAME <> 'sysdiagrams' ORDER BY TABLE_NAME", conn);
 
-                var tableName = reader[0].ToString();
-
-                if (_pluralizationService.IsPlural(reader[0].ToString()))
+                using (var reader = select.ExecuteReader())
                 {
-                    _pluralizationService.Singularize(reader[0].ToString());
-                }
-                databaseColumn.DatabaseConnectionString = DatabaseConnectionString;
-                table.Name = tableName;
-                table.Columns = databaseColumn.GetBy(table);
-                tables.Add(table);
-            }
+                    while (reader.Read())
+                    {
+                        var table = new Table();
+                        var databaseColumn = new DatabaseColumns();
 
-            return tables;
+                        var tableName = reader[0].ToString();
+
+                        if (_pluralizationService.IsPlural(reader[0].ToString()))
+                        {
+                            _pluralizationService.Singularize(reader[0].ToString());
+                        }
+                        databaseColumn.DatabaseConnectionString = DatabaseConnectionString;
+                        databaseColumn.DatabaseTable = this;
+                        table.Name = tableName;
+                        table.Columns = databaseColumn.GetBy(table);
+                        tables.Add(table);
+                    }
+                }
+
+                return tables;
+            }
         }
 
         public IList<Table> GetByTableNames(string[] tableNames)
         {
-            var conn = new SqlConnection(DatabaseConnectionString);
-            var tables = new List<Table>();
-
-            var namesBuilder = new System.Text.StringBuilder();
-            var parameters = new List<SqlParameter>();
-            foreach (var tableName in tableNames)
+            using (var conn = new SqlConnection(DatabaseConnectionString))
             {
-                var parameterName = "@TableName" + parameters.Count;
-                namesBuilder.Append(parameterName);
-                namesBuilder.Append(",");
-                parameters.Add(new SqlParameter(parameterName, tableName.Trim()));
-            }
+                var tables = new List<Table>();
 
-            namesBuilder.Remove(namesBuilder.ToString().Length - 1, 1);
-            conn.Open();
-            var select = new SqlCommand("SELECT TABLE_NAME from INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE = 'BASE TABLE' and TABLE_NAME <> 'sysdiagrams' AND TABLE_NAME IN (" +
-                namesBuilder + ") ORDER BY TABLE_NAME", conn);
-            select.Parameters.AddRange(parameters.ToArray());
-
-            var reader = select.ExecuteReader();
-            while (reader.Read())
-            {
-                var table = new Table();
-                var databaseColumn = new DatabaseColumns();
-
-                var tableName = reader[0].ToString();
-
-                if (_pluralizationService.IsPlural(reader[0].ToString()))
+                var namesBuilder = new System.Text.StringBuilder();
+                var parameters = new List<SqlParameter>();
+                foreach (var tableName in tableNames)
                 {
-                    _pluralizationService.Singularize(reader[0].ToString());
+                    var parameterName = "@TableName" + parameters.Count;
+                    namesBuilder.Append(parameterName);
+                    namesBuilder.Append(",");
+                    parameters.Add(new SqlParameter(parameterName, tableName.Trim()));
                 }
-                databaseColumn.DatabaseConnectionString = DatabaseConnectionString;
-                table.Name = tableName;
-                table.Columns = databaseColumn.GetBy(table);
-                tables.Add(table);
-            }
 
-            return tables;
+                namesBuilder.Remove(namesBuilder.ToString().Length - 1, 1);
+                conn.Open();
+                var select = new SqlCommand("SELECT TABLE_NAME from INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE = 'BASE TABLE' and TABLE_NAME <> 'sysdiagrams' AND TABLE_NAME IN (" +
+                    namesBuilder + ") ORDER BY TABLE_NAME", conn);
+                select.Parameters.AddRange(parameters.ToArray());
+
+                using (var reader = select.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        var table = new Table();
+                        var databaseColumn = new DatabaseColumns();
+
+                        var tableName = reader[0].ToString();
+
+                        if (_pluralizationService.IsPlural(reader[0].ToString()))
+                        {
+                            _pluralizationService.Singularize(reader[0].ToString());
+                        }
+                        databaseColumn.DatabaseConnectionString = DatabaseConnectionString;
+                        databaseColumn.DatabaseTable = this;
+                        table.Name = tableName;
+                        table.Columns = databaseColumn.GetBy(table);
+                        tables.Add(table);
+                    }
+                }
+
+                return tables;
+            }
         }
 
         public Table Get(string tableName)
         {
-            var conn = new SqlConnection(DatabaseConnectionString);
-            var table = new Table();
-            conn.Open();
-            var select = new SqlCommand("SELECT TABLE_NAME from INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE = 'BASE TABLE' and TABLE_NAME <> 'sysdiagrams' AND TABLE_NAME = @TableName", conn);
-            select.Parameters.AddWithValue("@TableName", tableName ?? string.Empty);
-
-            var reader = select.ExecuteReader();
-            while (reader.Read())
+            Table table;
+            if (_tables.TryGetValue(tableName ?? string.Empty, out table)) return table;
+            table = new Table();
+            _tables[tableName ?? string.Empty] = table;
+            using (var conn = new SqlConnection(DatabaseConnectionString))
             {
-                var databaseColumn = new DatabaseColumns();
+                conn.Open();
+                var select = new SqlCommand("SELECT TABLE_NAME from INFORMATION_SCHEMA.TABLES WHERE TABLE_TYPE = 'BASE TABLE' and TABLE_NAME <> 'sysdiagrams' AND TABLE_NAME = @TableName", conn);
+                select.Parameters.AddWithValue("@TableName", tableName ?? string.Empty);
 
-                if (_pluralizationService.IsPlural(reader[0].ToString()))
+                using (var reader = select.ExecuteReader())
                 {
-                    _pluralizationService.Singularize(reader[0].ToString());
+                    while (reader.Read())
+                    {
+                        var databaseColumn = new DatabaseColumns();
+
+                        if (_pluralizationService.IsPlural(reader[0].ToString()))
+                        {
+                            _pluralizationService.Singularize(reader[0].ToString());
+                        }
+                        databaseColumn.DatabaseConnectionString = DatabaseConnectionString;
+                        databaseColumn.DatabaseTable = this;
+                        table.Name = tableName;
+                        table.Columns = databaseColumn.GetBy(table);
+                    }
                 }
-                databaseColumn.DatabaseConnectionString = DatabaseConnectionString;
-                table.Name = tableName;
-                table.Columns = databaseColumn.GetBy(table);
             }
 
             return table;

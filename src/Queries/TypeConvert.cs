@@ -6,12 +6,13 @@ namespace Effinator.Queries
         {
             var result = "string";
 
-            if (sqlDataType == "bigint") result = "int";
+            if (sqlDataType == "bigint") result = "long";
             if (sqlDataType == "binary") result = "byte[]";
             if (sqlDataType == "bit") result = "bool";
             if (sqlDataType == "char") result = "string";
             if (sqlDataType == "date") result = "DateTime";
             if (sqlDataType == "datetime") result = "DateTime";
+            if (sqlDataType == "datetime2") result = "DateTime";
             if (sqlDataType == "datetimeoffset") result = "DateTimeOffset";
             if (sqlDataType == "decimal") result = "decimal";
             if (sqlDataType == "float") result = "double";
@@ -25,7 +26,7 @@ namespace Effinator.Queries
             if (sqlDataType == "real") result = "float";
             if (sqlDataType == "rowversion") result = "byte[]";
             if (sqlDataType == "smalldatetime") result = "DateTime";
-            if (sqlDataType == "smallint") result = "int";
+            if (sqlDataType == "smallint") result = "short";
             if (sqlDataType == "smallmoney") result = "decimal";
             if (sqlDataType == "sql_variant") result = "object";
             if (sqlDataType == "text") result = "string";

@@ -84,7 +84,8 @@ namespace Effinator.Tasks.Commands
         private StringBuilder BuildSaveUpdateCommandHandlerContent()
         {
             /* Object Initializations */
-            var primaryKey = DatabaseTable.Columns.Where(p => p.ConstraintType == "PRIMARY KEY").Single();
+            // The first key column stands for a composite key; a table without one gets no key.
+            var primaryKey = DatabaseTable.Columns.FirstOrDefault(p => p.ConstraintType == "PRIMARY KEY");
             var foreignKeys = DatabaseTable.Columns.Where(p => p.ConstraintType == "FOREIGN KEY").ToList();
             var content = new StringBuilder();
             var logContainer = new List<string>();
@@ -107,7 +108,7 @@ namespace Effinator.Tasks.Commands
             //Referring Table Repositories Initialization
             foreach (var foreignKey in foreignKeys)
             {
-                if (!logContainer.Contains(foreignKey.ReferringTable.Name))
+                if (!logContainer.Contains(foreignKey.ReferringTable.Name) && foreignKey.ReferringTable.Name != DatabaseTable.Name)
                 {
                     content.AppendLine("		private readonly IGenericRepository<" + foreignKey.ReferringTable.Name.ToSingular() + "> _" + foreignKey.ReferringTable.Name.ToSingular().ToVariableCase() + "Repository;");
                 }
@@ -123,7 +124,7 @@ namespace Effinator.Tasks.Commands
             logContainer.Clear();
             foreach (var foreignKey in foreignKeys)
             {
-                if (!logContainer.Contains(foreignKey.ReferringTable.Name.ToSingular()))
+                if (!logContainer.Contains(foreignKey.ReferringTable.Name.ToSingular()) && foreignKey.ReferringTable.Name != DatabaseTable.Name)
                 {
                     content.AppendLine("			IGenericRepository<" + foreignKey.ReferringTable.Name.ToSingular() + "> " + foreignKey.ReferringTable.Name.ToSingular().ToVariableCase() + "Repository,");
                 }
@@ -139,7 +140,7 @@ namespace Effinator.Tasks.Commands
             logContainer.Clear();
             foreach (var foreignKey in foreignKeys)
             {
-                if (!logContainer.Contains(foreignKey.ReferringTable.Name))
+                if (!logContainer.Contains(foreignKey.ReferringTable.Name) && foreignKey.ReferringTable.Name != DatabaseTable.Name)
                 {
                     content.AppendLine("			_" + foreignKey.ReferringTable.Name.ToSingular().ToVariableCase() + "Repository = " + foreignKey.ReferringTable.Name.ToSingular().ToVariableCase() + "Repository;");
                 }
@@ -152,9 +153,17 @@ namespace Effinator.Tasks.Commands
             content.AppendLine();
             content.AppendLine("		public ICommandResult Execute(SaveOrUpdate" + DatabaseTable.Name.ToSingular() + "Command command)");
             content.AppendLine("		{			");
-            content.AppendLine("			var " + DatabaseTable.Name.ToSingular().ToVariableCase() + " = command." + primaryKey.Name + ".HasValue");
-            content.AppendLine("				? _" + DatabaseTable.Name.ToSingular().ToVariableCase() + "Repository.Get(command." + primaryKey.Name + ".Value)");
-            content.AppendLine("				: new " + DatabaseTable.Name.ToSingular() + "();");
+            // Without a primary key there is no item to look up, so the handler always adds one.
+            if (primaryKey == null)
+            {
+                content.AppendLine("			var " + DatabaseTable.Name.ToSingular().ToVariableCase() + " = new " + DatabaseTable.Name.ToSingular() + "();");
+            }
+            else
+            {
+                content.AppendLine("			var " + DatabaseTable.Name.ToSingular().ToVariableCase() + " = command." + primaryKey.Name + ".HasValue");
+                content.AppendLine("				? _" + DatabaseTable.Name.ToSingular().ToVariableCase() + "Repository.Get(command." + primaryKey.Name + ".Value)");
+                content.AppendLine("				: new " + DatabaseTable.Name.ToSingular() + "();");
+            }
             content.AppendLine();
 
             foreach (var column in DatabaseTable.Columns)
@@ -182,7 +191,10 @@ namespace Effinator.Tasks.Commands
             content.AppendLine("			_" + DatabaseTable.Name.ToSingular().ToVariableCase() + "Repository.AddOrUpdate(" + DatabaseTable.Name.ToSingular().ToVariableCase() + ");");
             content.AppendLine("			_unitOfWork.Commit();");
             content.AppendLine();
-            content.AppendLine("			command." + primaryKey.Name + " = " + DatabaseTable.Name.ToSingular().ToVariableCase() + "." + primaryKey.Name + ";");
+            if (primaryKey != null)
+            {
+                content.AppendLine("			command." + primaryKey.Name + " = " + DatabaseTable.Name.ToSingular().ToVariableCase() + "." + primaryKey.Name + ";");
+            }
             content.AppendLine("			return new CommandResult(true);");
             content.AppendLine("		}");
             content.AppendLine("	}");

@@ -80,7 +80,7 @@ namespace Effinator.Tasks.Commands
 
         /// <summary>
         /// Builds the concrete query class, which gets one repository for the table itself plus one
-        /// per distinct referenced table.
+        /// per other distinct referenced table.
         /// </summary>
         private StringBuilder BuildQueryContent()
         {
@@ -103,11 +103,12 @@ namespace Effinator.Tasks.Commands
 
             // Several foreign keys can point at the same table; this list keeps one field,
             // parameter and assignment per referenced table name, so the class still compiles. It
-            // is cleared before each later pass.
+            // is cleared before each later pass. A foreign key to the table itself uses the
+            // table's own repository, written after these.
             var foreignKeys = new List<string>();
             foreach (var foreignKey in _foreignKeys)
             {
-                if (!foreignKeys.Contains(foreignKey.ReferringTable.Name))
+                if (!foreignKeys.Contains(foreignKey.ReferringTable.Name) && foreignKey.ReferringTable.Name != DatabaseTable.Name)
                 {
                     fileContent.AppendLine("\t\tprivate readonly IGenericRepository<" + foreignKey.ReferringTable.Name.ToSingular() + "> _" + foreignKey.ReferringTable.Name.ToVariableCase() + "Repository;");
                 }
@@ -123,7 +124,7 @@ namespace Effinator.Tasks.Commands
             foreignKeys.Clear();
             foreach (var foreignKey in _foreignKeys)
             {
-                if (!foreignKeys.Contains(foreignKey.ReferringTable.Name))
+                if (!foreignKeys.Contains(foreignKey.ReferringTable.Name) && foreignKey.ReferringTable.Name != DatabaseTable.Name)
                 {
                     fileContent.AppendLine("\t\t\tIGenericRepository<" + foreignKey.ReferringTable.Name.ToSingular() + "> "
                                            + foreignKey.ReferringTable.Name.ToVariableCase() + "Repository,");
@@ -138,7 +139,7 @@ namespace Effinator.Tasks.Commands
             foreignKeys.Clear();
             foreach (var foreignKey in _foreignKeys)
             {
-                if (!foreignKeys.Contains(foreignKey.ReferringTable.Name))
+                if (!foreignKeys.Contains(foreignKey.ReferringTable.Name) && foreignKey.ReferringTable.Name != DatabaseTable.Name)
                 {
                     fileContent.AppendLine("\t\t\t_" + foreignKey.ReferringTable.Name.ToVariableCase() + "Repository = " + foreignKey.ReferringTable.Name.ToVariableCase() + "Repository;");
                 }
@@ -208,21 +209,24 @@ namespace Effinator.Tasks.Commands
                 fileContent.AppendLine("\t\t\tvar viewModel = new " + DatabaseTable.Name + "ForeignKeysViewModel");
                 fileContent.AppendLine("\t\t\t{");
 
+                // One list per foreign-key column, named after the column as the view model and
+                // the views name it, so a key to the table itself or a second key to the same
+                // table gets its own list.
                 foreignKeys.Clear();
                 foreach (var foreignKey in _foreignKeys)
                 {
-                    if (!foreignKeys.Contains(foreignKey.ReferringTable.Name))
+                    if (!foreignKeys.Contains(foreignKey.Name.ToRelativeName().ToPlural()))
                     {
                         // The generated code expects every referenced entity to have a
                         // "<Singular>Id" key; the drop-down items show its descriptor column.
-                        fileContent.AppendLine("\t\t\t\t" + foreignKey.ReferringTable.Name
+                        fileContent.AppendLine("\t\t\t\t" + foreignKey.Name.ToRelativeName().ToPlural()
                                                + " = (from x in _" + foreignKey.ReferringTable.Name.ToVariableCase()
                                                + "Repository.GetAll() select new SelectListItem {Value = x."
                                                + foreignKey.ReferringTable.Name.ToSingular() + "Id.ToString(), Text = x."
                                                + TableMethods.GetTablePrimaryKeyDescriptor(foreignKey.ReferringTable) + "}).ToList(),");
                     }
 
-                    foreignKeys.Add(foreignKey.ReferringTable.Name);
+                    foreignKeys.Add(foreignKey.Name.ToRelativeName().ToPlural());
                 }
                 fileContent.AppendLine("\t\t\t};");
                 fileContent.AppendLine();

@@ -175,8 +175,8 @@ namespace Effinator.Tasks.Commands
             // pointing at the same table give two properties.
             foreach (var column in _foreignKeys)
             {
-                // These property names come from the column names, while the generated query fills
-                // properties named after the referenced tables, so the two have to agree.
+                // These property names come from the column names, as the generated query fills
+                // them and the generated views read them.
                 fileContent.AppendLine("\t\tpublic IList<SelectListItem> " + column.Name.ToRelativeName().ToPlural() + " { get; set; }");
                 fileContent.AppendLine();
             }
