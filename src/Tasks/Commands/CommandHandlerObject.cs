@@ -86,7 +86,8 @@ namespace Effinator.Tasks.Commands
             /* Object Initializations */
             // The first key column stands for a composite key; a table without one gets no key.
             var primaryKey = DatabaseTable.Columns.FirstOrDefault(p => p.ConstraintType == "PRIMARY KEY");
-            var foreignKeys = DatabaseTable.Columns.Where(p => p.ConstraintType == "FOREIGN KEY").ToList();
+            // A foreign key to the table itself uses the table's own repository, written after these.
+            var foreignKeys = DatabaseTable.Columns.Where(p => p.ConstraintType == "FOREIGN KEY" && p.ReferringTable.Name != DatabaseTable.Name).ToList();
             var content = new StringBuilder();
             var logContainer = new List<string>();
 
@@ -108,7 +109,7 @@ namespace Effinator.Tasks.Commands
             //Referring Table Repositories Initialization
             foreach (var foreignKey in foreignKeys)
             {
-                if (!logContainer.Contains(foreignKey.ReferringTable.Name) && foreignKey.ReferringTable.Name != DatabaseTable.Name)
+                if (!logContainer.Contains(foreignKey.ReferringTable.Name))
                 {
                     content.AppendLine("		private readonly IGenericRepository<" + foreignKey.ReferringTable.Name.ToSingular() + "> _" + foreignKey.ReferringTable.Name.ToSingular().ToVariableCase() + "Repository;");
                 }
@@ -124,7 +125,7 @@ namespace Effinator.Tasks.Commands
             logContainer.Clear();
             foreach (var foreignKey in foreignKeys)
             {
-                if (!logContainer.Contains(foreignKey.ReferringTable.Name.ToSingular()) && foreignKey.ReferringTable.Name != DatabaseTable.Name)
+                if (!logContainer.Contains(foreignKey.ReferringTable.Name.ToSingular()))
                 {
                     content.AppendLine("			IGenericRepository<" + foreignKey.ReferringTable.Name.ToSingular() + "> " + foreignKey.ReferringTable.Name.ToSingular().ToVariableCase() + "Repository,");
                 }
@@ -140,7 +141,7 @@ namespace Effinator.Tasks.Commands
             logContainer.Clear();
             foreach (var foreignKey in foreignKeys)
             {
-                if (!logContainer.Contains(foreignKey.ReferringTable.Name) && foreignKey.ReferringTable.Name != DatabaseTable.Name)
+                if (!logContainer.Contains(foreignKey.ReferringTable.Name))
                 {
                     content.AppendLine("			_" + foreignKey.ReferringTable.Name.ToSingular().ToVariableCase() + "Repository = " + foreignKey.ReferringTable.Name.ToSingular().ToVariableCase() + "Repository;");
                 }
