@@ -36,14 +36,14 @@ namespace Effinator
             // These indexes are positional and must match the array order built in
             // btnGenerate_Click.
             var parameters = (string[])e.Argument;
-            var TablesToTableTemplate = parameters[0];
+            var targetLocation = parameters[0];
             // The selection list may be split on commas or semicolons. Empty entries are kept.
             var selectedTables = parameters[1].Split(new[] { ',', ';' });
             var projectNamespace = parameters[2];
-            var path = parameters[3];
+            var databaseConnectionString = parameters[3];
             var generateTablesFromSelect = parameters[4];
             var generateSitemap = parameters[5];
-            var generator = new GenerateTemplate(path, projectNamespace, TablesToTableTemplate, backgroundWorker);
+            var generator = new GenerateTemplate(databaseConnectionString, projectNamespace, targetLocation, backgroundWorker);
 
             // The flags arrive as the text of a bool?, and bool.Parse reads "True" and "False".
             if (bool.Parse(generateTablesFromSelect))
