@@ -1,0 +1,7 @@
+namespace Effinator
+{
+    public partial class App
+    {
+
+    }
+}
