@@ -18,15 +18,15 @@ namespace Effinator.Tasks
         private string DatabaseConnectionString { get; set; }
         private string TargetLocation { get; set; }
         private string ProjectNamespace { get; set; }
-        private BackgroundWorker PrgStatus { get; set; }
+        private BackgroundWorker BackgroundWorker { get; set; }
 
         public GenerateTemplate(string databaseConnectionString, string projectNamespace, string targetLocation,
-            BackgroundWorker prgStatus)
+            BackgroundWorker backgroundWorker)
         {
             DatabaseConnectionString = databaseConnectionString;
             TargetLocation = targetLocation;
             ProjectNamespace = projectNamespace;
-            PrgStatus = prgStatus;
+            BackgroundWorker = backgroundWorker;
         }
 
         /// <summary>
@@ -35,7 +35,7 @@ namespace Effinator.Tasks
         /// <param name="includeSiteMap"></param>
         public void Start(bool? includeSiteMap)
         {
-            PrgStatus.ReportProgress(0, string.Format("{0}", "Analyzing your database"));
+            BackgroundWorker.ReportProgress(0, string.Format("{0}", "Analyzing your database"));
             var dbTable = new DatabaseTable(DatabaseConnectionString);
             var databaseTables = dbTable.GetAll();
 
@@ -50,7 +50,7 @@ namespace Effinator.Tasks
         /// <param name="includeSiteMap"></param>
         public void Start(string[] tableNames, bool? includeSiteMap)
         {
-            PrgStatus.ReportProgress(0, string.Format("{0}", "Analyzing your database"));
+            BackgroundWorker.ReportProgress(0, string.Format("{0}", "Analyzing your database"));
             var dbTable = new DatabaseTable(DatabaseConnectionString);
             var databaseTables = dbTable.GetByTableNames(tableNames);
 
@@ -75,7 +75,7 @@ namespace Effinator.Tasks
             // The shared framework files are written before any table, so that step is reported
             // first with i = 1.
             gen.Generate();
-            PrgStatus.ReportProgress(CalculateProgress(i, sum),
+            BackgroundWorker.ReportProgress(CalculateProgress(i, sum),
                 string.Format("{0}", "Generating Framework Layer"));
             i++;
 
@@ -86,43 +86,43 @@ namespace Effinator.Tasks
                 //output files
                 var controller = new ControllerObject(dbTable, ProjectNamespace, TargetLocation);
                 controller.Generate();
-                PrgStatus.ReportProgress(CalculateProgress(i, sum),
+                BackgroundWorker.ReportProgress(CalculateProgress(i, sum),
                     string.Format("{0} {1}", "Generating Controller for", dbTable.Name));
                 i++;
 
                 var queryObject = new QueryObject(dbTable, ProjectNamespace, TargetLocation);
                 queryObject.Generate();
-                PrgStatus.ReportProgress(CalculateProgress(i, sum),
+                BackgroundWorker.ReportProgress(CalculateProgress(i, sum),
                     string.Format("{0} {1}", "Generating Query for", dbTable.Name));
                 i++;
 
                 var viewModelObject = new ViewModelObject(dbTable, ProjectNamespace, TargetLocation);
                 viewModelObject.Generate();
-                PrgStatus.ReportProgress(CalculateProgress(i, sum),
+                BackgroundWorker.ReportProgress(CalculateProgress(i, sum),
                     string.Format("{0} {1}", "Generating View Model for", dbTable.Name));
                 i++;
 
                 var viewObject = new ViewObject(dbTable, ProjectNamespace, TargetLocation);
                 viewObject.Generate();
-                PrgStatus.ReportProgress(CalculateProgress(i, sum),
+                BackgroundWorker.ReportProgress(CalculateProgress(i, sum),
                     string.Format("{0} {1}", "Generating View for", dbTable.Name));
                 i++;
 
                 var commandObject = new CommandObject(dbTable, ProjectNamespace, TargetLocation);
                 commandObject.Generate();
-                PrgStatus.ReportProgress(CalculateProgress(i, sum),
+                BackgroundWorker.ReportProgress(CalculateProgress(i, sum),
                     string.Format("{0} {1}", "Generating Command for", dbTable.Name));
                 i++;
 
                 var commandHandlerObject = new CommandHandlerObject(dbTable, ProjectNamespace, TargetLocation);
                 commandHandlerObject.Generate();
-                PrgStatus.ReportProgress(CalculateProgress(i, sum),
+                BackgroundWorker.ReportProgress(CalculateProgress(i, sum),
                     string.Format("{0} {1}", "Generating Command Handler for", dbTable.Name));
                 i++;
 
                 var repositoryObject = new RepositoryObject(dbTable, ProjectNamespace, TargetLocation);
                 repositoryObject.Generate();
-                PrgStatus.ReportProgress(CalculateProgress(i, sum),
+                BackgroundWorker.ReportProgress(CalculateProgress(i, sum),
                     string.Format("{0} {1}", "Generating Repository for", dbTable.Name));
                 i++;
             }
@@ -133,7 +133,7 @@ namespace Effinator.Tasks
                 var sitemapobj = new SiteMapObject(tables, ProjectNamespace, TargetLocation);
                 sitemapobj.Generate();
 
-                PrgStatus.ReportProgress(CalculateProgress(i, sum),
+                BackgroundWorker.ReportProgress(CalculateProgress(i, sum),
                     string.Format("{0}", "Generating Sitemap"));
 
                 i++;
@@ -141,13 +141,13 @@ namespace Effinator.Tasks
             else
             {
                 // The skipped branch still increments i, so that Completed always lands on 100.
-                PrgStatus.ReportProgress(CalculateProgress(i, sum),
+                BackgroundWorker.ReportProgress(CalculateProgress(i, sum),
                     string.Format("{0}", "Skipping Sitemap"));
 
                 i++;
             }
 
-            PrgStatus.ReportProgress(CalculateProgress(i, sum),
+            BackgroundWorker.ReportProgress(CalculateProgress(i, sum),
                     string.Format("{0}", "Completed"));
 
             i++;
