@@ -35,7 +35,7 @@ namespace Effinator.Tasks
         /// <param name="includeSiteMap"></param>
         public void Start(bool? includeSiteMap)
         {
-            BackgroundWorker.ReportProgress(0, string.Format("{0}", "Analyzing your database"));
+            BackgroundWorker.ReportProgress(0, "Analyzing your database");
             var dbTable = new DatabaseTable(DatabaseConnectionString);
             var databaseTables = dbTable.GetAll();
 
@@ -50,7 +50,7 @@ namespace Effinator.Tasks
         /// <param name="includeSiteMap"></param>
         public void Start(string[] tableNames, bool? includeSiteMap)
         {
-            BackgroundWorker.ReportProgress(0, string.Format("{0}", "Analyzing your database"));
+            BackgroundWorker.ReportProgress(0, "Analyzing your database");
             var dbTable = new DatabaseTable(DatabaseConnectionString);
             var databaseTables = dbTable.GetByTableNames(tableNames);
 
@@ -76,7 +76,7 @@ namespace Effinator.Tasks
             // first with i = 1.
             gen.Generate();
             BackgroundWorker.ReportProgress(CalculateProgress(i, sum),
-                string.Format("{0}", "Generating Framework Layer"));
+                "Generating Framework Layer");
             i++;
 
             // Every table step increments i exactly once; adding or removing a step here means
@@ -134,7 +134,7 @@ namespace Effinator.Tasks
                 sitemapobj.Generate();
 
                 BackgroundWorker.ReportProgress(CalculateProgress(i, sum),
-                    string.Format("{0}", "Generating Sitemap"));
+                    "Generating Sitemap");
 
                 i++;
             }
@@ -142,13 +142,13 @@ namespace Effinator.Tasks
             {
                 // The skipped branch still increments i, so that Completed always lands on 100.
                 BackgroundWorker.ReportProgress(CalculateProgress(i, sum),
-                    string.Format("{0}", "Skipping Sitemap"));
+                    "Skipping Sitemap");
 
                 i++;
             }
 
             BackgroundWorker.ReportProgress(CalculateProgress(i, sum),
-                    string.Format("{0}", "Completed"));
+                    "Completed");
 
             i++;
         }
@@ -163,7 +163,7 @@ namespace Effinator.Tasks
         {
             // Convert.ToInt32 rounds half to even, so 1/17 gives 5.88 and reports 6; the result
             // stays between 0 and 100 because i never exceeds sum.
-            return Convert.ToInt32(((double)i / (double)maxValue) * 100);
+            return Convert.ToInt32(((double)i / maxValue) * 100);
         }
     }
 }
