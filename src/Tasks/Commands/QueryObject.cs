@@ -105,10 +105,11 @@ namespace Effinator.Tasks.Commands
             // parameter and assignment per referenced table name, so the class still compiles. It
             // is cleared before each later pass. A foreign key to the table itself uses the
             // table's own repository, written after these.
+            var referringForeignKeys = _foreignKeys.Where(p => p.ReferringTable.Name != DatabaseTable.Name).ToList();
             var foreignKeys = new List<string>();
-            foreach (var foreignKey in _foreignKeys)
+            foreach (var foreignKey in referringForeignKeys)
             {
-                if (!foreignKeys.Contains(foreignKey.ReferringTable.Name) && foreignKey.ReferringTable.Name != DatabaseTable.Name)
+                if (!foreignKeys.Contains(foreignKey.ReferringTable.Name))
                 {
                     fileContent.AppendLine("\t\tprivate readonly IGenericRepository<" + foreignKey.ReferringTable.Name.ToSingular() + "> _" + foreignKey.ReferringTable.Name.ToVariableCase() + "Repository;");
                 }
@@ -122,9 +123,9 @@ namespace Effinator.Tasks.Commands
             // last, so that last parameter closes the list with ")" and no trailing comma.
             fileContent.AppendLine("\t\tpublic " + DatabaseTable.Name + "Query(");
             foreignKeys.Clear();
-            foreach (var foreignKey in _foreignKeys)
+            foreach (var foreignKey in referringForeignKeys)
             {
-                if (!foreignKeys.Contains(foreignKey.ReferringTable.Name) && foreignKey.ReferringTable.Name != DatabaseTable.Name)
+                if (!foreignKeys.Contains(foreignKey.ReferringTable.Name))
                 {
                     fileContent.AppendLine("\t\t\tIGenericRepository<" + foreignKey.ReferringTable.Name.ToSingular() + "> "
                                            + foreignKey.ReferringTable.Name.ToVariableCase() + "Repository,");
@@ -137,9 +138,9 @@ namespace Effinator.Tasks.Commands
             // parameters.
             fileContent.AppendLine("\t\t\t_" + DatabaseTable.Name.ToVariableCase() + "Repository = " + DatabaseTable.Name.ToVariableCase() + "Repository;");
             foreignKeys.Clear();
-            foreach (var foreignKey in _foreignKeys)
+            foreach (var foreignKey in referringForeignKeys)
             {
-                if (!foreignKeys.Contains(foreignKey.ReferringTable.Name) && foreignKey.ReferringTable.Name != DatabaseTable.Name)
+                if (!foreignKeys.Contains(foreignKey.ReferringTable.Name))
                 {
                     fileContent.AppendLine("\t\t\t_" + foreignKey.ReferringTable.Name.ToVariableCase() + "Repository = " + foreignKey.ReferringTable.Name.ToVariableCase() + "Repository;");
                 }
