@@ -10,8 +10,9 @@ namespace Effinator.Queries
     {
         private readonly PluralizationService _pluralizationService = PluralizationService.CreateService(CultureInfo.GetCultureInfo("en"));
 
-        // Tables read or being read by Get, so that a foreign key to the table itself, or back
-        // along a cycle of tables, reads each table once instead of without end.
+        // Tables read or being read by Get, so that each table is read once: a table listed and
+        // also referred to, a foreign key to the table itself, or a cycle of tables, which would
+        // otherwise be read without end.
         private readonly Dictionary<string, Table> _tables = new Dictionary<string, Table>();
 
         public DatabaseTable(string databaseConnectionString)
@@ -33,20 +34,7 @@ namespace Effinator.Queries
                 {
                     while (reader.Read())
                     {
-                        var table = new Table();
-                        var databaseColumn = new DatabaseColumns();
-
-                        var tableName = reader[0].ToString();
-
-                        if (_pluralizationService.IsPlural(reader[0].ToString()))
-                        {
-                            _pluralizationService.Singularize(reader[0].ToString());
-                        }
-                        databaseColumn.DatabaseConnectionString = DatabaseConnectionString;
-                        databaseColumn.DatabaseTable = this;
-                        table.Name = tableName;
-                        table.Columns = databaseColumn.GetBy(table);
-                        tables.Add(table);
+                        tables.Add(Get(reader[0].ToString()));
                     }
                 }
 
@@ -80,20 +68,7 @@ namespace Effinator.Queries
                 {
                     while (reader.Read())
                     {
-                        var table = new Table();
-                        var databaseColumn = new DatabaseColumns();
-
-                        var tableName = reader[0].ToString();
-
-                        if (_pluralizationService.IsPlural(reader[0].ToString()))
-                        {
-                            _pluralizationService.Singularize(reader[0].ToString());
-                        }
-                        databaseColumn.DatabaseConnectionString = DatabaseConnectionString;
-                        databaseColumn.DatabaseTable = this;
-                        table.Name = tableName;
-                        table.Columns = databaseColumn.GetBy(table);
-                        tables.Add(table);
+                        tables.Add(Get(reader[0].ToString()));
                     }
                 }
 
